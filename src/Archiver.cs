@@ -109,6 +109,7 @@ namespace CEActArchive
                 //Save the original files
                 if (archiveSettings != null && archiveSettings.ArchiveOriginalSettings.Save)
                 {
+                    Folder = archiveSettings.ArchiveOriginalSettings.ArchiveFolder;
                     foreach (var item in docProcess.OriginalImportedFiles)
                     {
                         // Set before WriteToArchive so field templates resolve per document; reset
@@ -124,6 +125,7 @@ namespace CEActArchive
                 //Save the exported media
                 if (archiveSettings != null && archiveSettings.ArchiveExportedSettings.Save)
                 {
+                    Folder = archiveSettings.ArchiveExportedSettings.ArchiveFolder;
                     foreach (var item in docProcess.CurrentExportDocuments)
                     {
                         docProcess.SelectedDocument = item;
@@ -140,6 +142,7 @@ namespace CEActArchive
                 //Archive error documents
                 if (archiveSettings != null && archiveSettings.ArchiveErrorDocumentsSettings.Save)
                 {
+                    Folder = archiveSettings.ArchiveErrorDocumentsSettings.ArchiveFolder;
                     foreach (var item in docProcess.AllExportDocumentsError)
                     {
                         docProcess.SelectedDocument = item;
@@ -167,6 +170,7 @@ namespace CEActArchive
                 //Save the import object
                 if (archiveSettings != null && archiveSettings.ArchiveImportObjectSettings.Save == true)
                 {
+                    Folder = archiveSettings.ArchiveImportObjectSettings.ArchiveFolder;
                     // A transient document wraps the main object path so templates can resolve its
                     // file name.
                     docProcess.SelectedDocument = new WorkflowDocument(Path.GetFileName(docProcess.CurrentMainObjectPath), docProcess.CurrentMainObjectPath);
@@ -177,7 +181,6 @@ namespace CEActArchive
             }
             catch (Exception ex)
             {
-                // Folder is never assigned, so the message always shows an empty folder name.
                 throw new Exception("Error archiving files to archive folder '" + Folder + "'. Please make sure the folder is reachable and has a unique name or overwriting is enabled.\n\nDetails: " + ex.Message);
             }
         }
@@ -233,11 +236,10 @@ namespace CEActArchive
                     // numbered suffix keeps destinations apart.
                     string dstFile = Path.Combine(dstFolder, settings.ParseValuesAsText ? FieldPop.ConvertText(settings.FileNamePrefix, docProcess) : FieldPop.ConvertPath(settings.FileNamePrefix, docProcess));
 
-                    // With several sources a running number goes before the extension, e.g.
-                    // "out.pdf" becomes "out_2.pdf" for the second source. Replace hits every
-                    // occurrence of the extension text, and with no extension nothing changes.
+                    // With several sources a running number goes before the file name's extension,
+                    // e.g. "out.pdf" becomes "out_2.pdf" and "out" becomes "out_2" for the second source.
                     if (srcFiles.Count > 1)
-                        dstFile = dstFile.Replace(Path.GetExtension(dstFile), "_" + i + Path.GetExtension(dstFile));
+                        dstFile = Path.ChangeExtension(dstFile, null) + "_" + i + Path.GetExtension(dstFile);
 
                     retVal.Add(dstFile);
 
@@ -287,7 +289,7 @@ namespace CEActArchive
                     dstFile = dstFile.Replace(".bsy", ".xml");
 
                     if (srcFiles.Count > 1)
-                        dstFile = dstFile.Replace(Path.GetExtension(dstFile), "_" + i + Path.GetExtension(dstFile));
+                        dstFile = Path.ChangeExtension(dstFile, null) + "_" + i + Path.GetExtension(dstFile);
 
                     retVal.Add(dstFile);
 
@@ -321,13 +323,11 @@ namespace CEActArchive
                     }
                     catch (Exception ex)
                     {
-                        // Reported for any copy failure, before the message is checked. Only a
-                        // "being used by another process" failure is retried, once, after one
-                        // second and with overwrite forced.
-                        progress.Report(new ProgressMessage("File is being used by another process... trying again"));
-
+                        // Only a "being used by another process" failure is reported and retried,
+                        // once, after one second and with overwrite forced.
                         if (ex.Message.Contains("is being used by another process"))
                         {
+                            progress.Report(new ProgressMessage("File is being used by another process... trying again"));
                             Thread.Sleep(1000);
                             fil.CopyTo(dstFile, true);
                         }
@@ -403,6 +403,7 @@ namespace CEActArchive
             {
                 if (archiveSettings != null && archiveSettings.ArchiveMessageReplySettings.Save)
                 {
+                    Folder = archiveSettings.ArchiveMessageReplySettings.ArchiveFolder;
                     docProcess.ArchivedMessageReplyFileName = WriteToArchive(new List<string> { docProcess.CurrentReplyMessagePath }, archiveSettings.ArchiveMessageReplySettings, archiveSettings.Overwrite, docProcess, "message reply")[0];
                 }
             }
@@ -413,8 +414,8 @@ namespace CEActArchive
         }
 
         /// <summary>
-        /// For a mail message the original list is rebuilt from the attachments; otherwise the list
-        /// is cleared first and so archives nothing. Archived paths are then copied onto matching
+        /// For a mail message the original list is rebuilt from the attachments; otherwise the listed
+        /// documents are archived. Archived paths are then copied onto matching
         /// export stats by original file name.
         /// </summary>
         protected void ArchiveOriginalsError(IDocumentProcess docProcess, ArchiveSettingsError archiveSettings)
@@ -426,13 +427,13 @@ namespace CEActArchive
                 //Save the original files
                 if (archiveSettings != null && archiveSettings.ArchiveOriginalSettings.Save)
                 {
-                    docProcess.OriginalImportedFiles.Clear();
-
+                    Folder = archiveSettings.ArchiveOriginalSettings.ArchiveFolder;
 
                     int i = 1;
                     if (docProcess.CurrentMainObject is MailMessage)
                     {
                         MailMessage email = docProcess.CurrentMainObject as MailMessage;
+                        docProcess.OriginalImportedFiles.Clear();
                         foreach (Aspose.Email.Attachment item in email.Attachments)
                         {
                             // Only parts that have a content disposition are treated as
