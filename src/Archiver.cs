@@ -362,14 +362,14 @@ namespace CEActArchive
         }
 
         /// <summary>
-        /// Copies a directory tree recursively. Subfolders are created through CreateSubdirectory,
-        /// so the folder-exists check can only fail for the top-level target.
+        /// Copies a directory tree recursively. The folder-exists check applies to the folder that
+        /// holds the target, so it can only fail for the top-level target's archive folder.
         /// </summary>
         void CopyAll(DirectoryInfo source, DirectoryInfo target, bool bOverwrite, bool isRequireFolderExists)
         {
-            if (!Directory.Exists(target.FullName) & isRequireFolderExists)
+            if (!Directory.Exists(target.Parent.FullName) & isRequireFolderExists)
             {
-                throw new Exception("Folder '" + target.FullName + "' does not exist");
+                throw new Exception("Folder '" + target.Parent.FullName + "' does not exist");
             }
             else
             {

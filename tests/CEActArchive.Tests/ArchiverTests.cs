@@ -198,7 +198,12 @@ namespace CEActArchive.Tests
             process.OriginalImportedFiles.Add(new WorkflowDocument("scan", In("scanA")));
             process.OriginalImportedFiles[0].Media.Add(new MediaFile(In("scanB")));
 
-            NewArchiver().Execute(process, new ArchiveSettingsImported { ArchiveOriginalSettings = Kind("org") }, new FieldPopulator());
+            // A required archive folder must exist; the copies made inside it are new.
+            var settings = new ArchiveSettingsImported { ArchiveOriginalSettings = Kind("org") };
+            settings.ArchiveOriginalSettings.IsRequireFolderExists = true;
+            Directory.CreateDirectory(In("org"));
+
+            NewArchiver().Execute(process, settings, new FieldPopulator());
 
             Assert.Equal("scanA/sub/x.txt", File.ReadAllText(In("org/scan_1/sub/x.txt")));
             Assert.Equal("scanB/y.txt", File.ReadAllText(In("org/scan_2/y.txt")));
