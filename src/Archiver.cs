@@ -45,9 +45,8 @@ namespace CEActArchive
         public bool Execute(IDocumentProcess docProcess, SettingsProfile baseSettings, IFieldPopulator pop)
         {
             FieldPop = pop;
-            ArchiveSettings settings = baseSettings as ArchiveSettings;
 
-            ArchiveBatch(docProcess, settings as ArchiveSettingsImported);
+            ArchiveBatch(docProcess, baseSettings as ArchiveSettingsImported);
             return true;
         }
 
@@ -295,18 +294,16 @@ namespace CEActArchive
 
                     progress.Report(new ProgressMessage("\t\tArchiving " + desc + " file '" + Path.GetFileName(srcFile) + "' to " + dstFile, processId));
 
-                    string dstFolder2 = dstFolder;
-
                     // This repeats the folder check in case the folder went away between files.
-                    if (!Directory.Exists(dstFolder2))
+                    if (!Directory.Exists(dstFolder))
                     {
                         if (settings.IsRequireFolderExists)
                         {
-                            throw new Exception("Folder '" + dstFolder2 + "' does not exist");
+                            throw new Exception("Folder '" + dstFolder + "' does not exist");
                         }
                         else
                         {
-                            Directory.CreateDirectory(dstFolder2);
+                            Directory.CreateDirectory(dstFolder);
                         }
                     }
 
@@ -430,9 +427,8 @@ namespace CEActArchive
                     Folder = archiveSettings.ArchiveOriginalSettings.ArchiveFolder;
 
                     int i = 1;
-                    if (docProcess.CurrentMainObject is MailMessage)
+                    if (docProcess.CurrentMainObject is MailMessage email)
                     {
-                        MailMessage email = docProcess.CurrentMainObject as MailMessage;
                         docProcess.OriginalImportedFiles.Clear();
                         foreach (Aspose.Email.Attachment item in email.Attachments)
                         {
