@@ -85,8 +85,6 @@ namespace CEActArchive
         /// </summary>
         public void ArchiveMessageReplyFileError(IDocumentProcess docProcess, ArchiveSettingsError archiveSettings)
         {
-            var ext = Path.GetExtension(docProcess.CurrentReplyMessagePath);
-
             // Only the first stored path is kept, since a single source file yields one
             // destination.
             if (archiveSettings != null && archiveSettings.ArchiveMessageReplySettings.Save)
@@ -189,8 +187,6 @@ namespace CEActArchive
         /// </summary>
         public void ArchiveImportObjectError(IDocumentProcess docProcess, ArchiveSettingsError archiveSettings)
         {
-            var ext = Path.GetExtension(docProcess.CurrentMessagePath);
-
             if (archiveSettings != null && archiveSettings.ArchiveImportObjectSettings.Save == true)
             {
                 docProcess.ArchivedImportObjectFileName = WriteToArchive(new List<string> { docProcess.CurrentMainObjectPath }, archiveSettings.ArchiveImportObjectSettings, archiveSettings.Overwrite, docProcess, "import object")[0];
@@ -392,7 +388,6 @@ namespace CEActArchive
         protected void ArchiveMessageReply(IDocumentProcess docProcess, ArchiveSettingsImported archiveSettings, string folderCaption)
         {
             string Folder = "";
-            var ext = Path.GetExtension(docProcess.CurrentMessagePath);
 
             docProcess.SelectedDocument = null;
 
